@@ -402,7 +402,7 @@ namespace RemoteFlightServer
 
                 string httpResponse = "HTTP/1.1 200 OK\n";
                 httpResponse += "Server: RemoteFlight Server\n";
-                httpResponse += "Date: " + System.DateTime.Now.ToString("r") + "\n";
+                httpResponse += "Date: " + System.DateTime.UtcNow.ToString("r") + "\n";
                 httpResponse += "\n";
 
                 byte[] tosend = System.Text.Encoding.ASCII.GetBytes(httpResponse);
@@ -566,16 +566,16 @@ namespace RemoteFlightServer
                             string strVOR = splittedParams[1];
                             int heading = Convert.ToInt16(strHeading);
                             int vor = Convert.ToInt16(strVOR);
-                            if (vor == 1)
-                            {
-                                required_obs_1 = heading;
-                            }
-                            else
-                            {
-                                required_obs_2 = heading;
-                            }
                             if (heading <= 360 && heading > 0)
                             {
+                                if (vor == 1)
+                                {
+                                    required_obs_1 = heading;
+                                }
+                                else
+                                {
+                                    required_obs_2 = heading;
+                                }
                                 FSUIPCProvider.setOBS(heading, vor);
                             }
                             update();
@@ -586,9 +586,9 @@ namespace RemoteFlightServer
                         case "SET_AP_HDG2":
                             strHeading = splittedParams[0]; // 0-360
                             heading = Convert.ToInt16(strHeading);
-                            required_ap_heading = heading;
                             if (heading <= 360 && heading >= 0)
                             {
+                                required_ap_heading = heading;
                                 FSUIPCProvider.setAP_HDG(heading);
                             }
                             update();

@@ -148,7 +148,7 @@ namespace RemoteFlightServer.Tests
         [Fact]
         public void Autopilot()
         {
-            Assert.Equal("40", data("?SET_AP_HDG2(400)")[22]);
+            Assert.Equal("40", data("?SET_AP_HDG2(40)")[22]);
             Assert.Equal("90", data("?SET_OBS(90,1)")[33]);
             Assert.Equal("1", data("?SET_AP_MASTER(1)")[16]);
             Assert.Equal("1", data("?SET_AP_APP_HOLD(1)")[24]);
