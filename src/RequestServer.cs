@@ -632,11 +632,11 @@ namespace RemoteFlightServer
                             displayText("AP REV HOLD switch");
                             break;
                         case "SET_AP_ALT":
-                            strHeading = splittedParams[0];
-                            heading = (int)(Convert.ToInt32(strHeading) * 19975.3728);
-                            FSUIPCProvider.setAP_ALT(heading);
+                            string strAltitude = splittedParams[0];
+                            int altitude = (int)(Convert.ToInt32(strAltitude) * 19975.3728);
+                            FSUIPCProvider.setAP_ALT(altitude);
                             update();
-                            displayText("AP ALT SET to " + heading.ToString());
+                            displayText("AP ALT SET to " + altitude.ToString());
                             break;
                         case "SET_AP_ALT_HOLD":
                             i = Convert.ToInt16(splittedParams[0]); // 1|0
