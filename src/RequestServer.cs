@@ -138,7 +138,7 @@ namespace RemoteFlightServer
             {
                 resp += fs.latitude.ToString("####.#######", numberFormat) + ";" + fs.longitude.ToString("####.#######", numberFormat) + ";"
                  + Math.Round(fs.altitude) + ";" + Math.Round(fs.airSpeed) + ";"
-                 + Math.Round((fs.groundSpeed)) + ";"
+                 + Math.Round(fs.groundSpeed) + ";"
                  + Math.Round(fs.verticalSpeed)
                  + ";" + Math.Round(fs.pitch) + ";" + Math.Round(fs.bank) + ";" + Math.Round(fs.heading)
                  + ";" + fs.flapsPosition.ToString()
@@ -474,7 +474,7 @@ namespace RemoteFlightServer
             {
                 try
                 {
-                    string strHeading, strCourse;
+                    string strHeading;
                     int i;
 
                     switch (action)
@@ -713,55 +713,55 @@ namespace RemoteFlightServer
 
                         case "PUSH":
                             {
-                                if (splittedParams[0].ToString() == "START")
+                                if (splittedParams[0] == "START")
                                 {
                                     FSUIPCProvider.pushLeft = false;
                                     FSUIPCProvider.pushRight = false;
                                     if (splittedParams.Length > 1)
                                     {
-                                        if (splittedParams[1].ToString() == "LEFT") FSUIPCProvider.pushLeft = true;
-                                        else if (splittedParams[1].ToString() == "RIGHT") FSUIPCProvider.pushRight = true;
+                                        if (splittedParams[1] == "LEFT") FSUIPCProvider.pushLeft = true;
+                                        else if (splittedParams[1] == "RIGHT") FSUIPCProvider.pushRight = true;
                                     }
                                     FSUIPCProvider.startPushback();
                                 }
-                                else if (splittedParams[0].ToString() == "STRAIGHT")
+                                else if (splittedParams[0] == "STRAIGHT")
                                 {
                                     FSUIPCProvider.refreshPush();
 
                                     FSUIPCProvider.pushLeft = false;
                                     FSUIPCProvider.pushRight = false;
                                 }
-                                else if (splittedParams[0].ToString() == "LEFT")
+                                else if (splittedParams[0] == "LEFT")
                                 {
                                     FSUIPCProvider.refreshPush();
 
                                     FSUIPCProvider.pushLeft = true;
                                     FSUIPCProvider.pushRight = false;
                                 }
-                                else if (splittedParams[0].ToString() == "RIGHT")
+                                else if (splittedParams[0] == "RIGHT")
                                 {
                                     FSUIPCProvider.refreshPush();
 
                                     FSUIPCProvider.pushLeft = false;
                                     FSUIPCProvider.pushRight = true;
                                 }
-                                else if (splittedParams[0].ToString() == "STOP")
+                                else if (splittedParams[0] == "STOP")
                                 {
                                     FSUIPCProvider.stopPushback();
                                 }
-                                else if (splittedParams[0].ToString() == "AUTO")
+                                else if (splittedParams[0] == "AUTO")
                                 {
-                                    this.displayText(splittedParams[1].ToString() + " / " + splittedParams[2].ToString() + " / " + splittedParams[3].ToString());
+                                    this.displayText(splittedParams[1] + " / " + splittedParams[2] + " / " + splittedParams[3]);
                                 }
-                                else if (splittedParams[0].ToString() == "STATUS")
+                                else if (splittedParams[0] == "STATUS")
                                 {
                                     FSUIPCProvider.refreshPush();
                                 }
-                                else if(splittedParams[0].ToString() == "PBON")
+                                else if(splittedParams[0] == "PBON")
                                 {
                                     FSUIPCProvider.setParkingBrake("ON");
                                 }
-                                else if(splittedParams[0].ToString() == "PBOFF")
+                                else if(splittedParams[0] == "PBOFF")
                                 {
                                     FSUIPCProvider.setParkingBrake("OFF");
                                 }
